@@ -71,8 +71,9 @@ namespace WatchDog.Tests
 			};
 			info.EnvironmentVariables[ "MONO_REGISTRY_PATH" ] = Path.Combine( Folder, "registry" );
 			service = new Process { StartInfo = info };
-			service.OutputDataReceived += ( sender, args ) => { lock ( output ) { output.AppendLine( args.Data ); } };
-			service.ErrorDataReceived += ( sender, args ) => { lock ( output ) { output.AppendLine( args.Data ); } };
+			DataReceivedEventHandler append = ( sender, args ) => { lock ( output ) { output.AppendLine( args.Data ); } };
+			service.OutputDataReceived += append;
+			service.ErrorDataReceived += append;
 			service.Start();
 			service.BeginOutputReadLine();
 			service.BeginErrorReadLine();
