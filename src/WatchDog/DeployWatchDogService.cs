@@ -200,7 +200,7 @@ namespace Monitoring
 							var serviceController = new ServiceController( targetServiceName );
 							Logger.LogDebug( NativeLoader.DecryptStringById(1716) );
 							serviceController.Start();
-							serviceController.WaitForStatus( ServiceControllerStatus.Running );
+							serviceController.WaitForStatus( ServiceControllerStatus.Running, TimeSpan.FromMinutes( 10 ) );
 							Logger.LogDebug( NativeLoader.DecryptStringById(1772) );
 						}
 					}

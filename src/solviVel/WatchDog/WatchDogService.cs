@@ -239,7 +239,7 @@ namespace PELDEBEX.Deploy.WatchDog
                         // Start service
                         m_logger.Debug("Starting InfoFlo server...");
                         sc.Start();
-                        sc.WaitForStatus(ServiceControllerStatus.Running);
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(10));
                         m_logger.Debug("InfoFlo server started.");
                     }
                     #endregion
