@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.ServiceProcess;
 using Monitoring;
@@ -31,7 +30,7 @@ namespace Launcher
 		private static void InitConfiguration()
 		{
 			GlobalConfigurationUtils.InitConfiguration( Resources.AppSettings );
-			LogProviderUtils.InitLogging( (IConfiguration)null );
+			LogProviderUtils.InitLogging( null );
 		}
 	}
 }
