@@ -96,15 +96,13 @@ namespace Monitoring
 		{
 			get
 			{
-				bool result;
-				using ( TimedLock lockHandle = TimedLock.Lock( syncRoot ) ) {
-					result = stopRequested;
+				using ( TimedLock.Lock( syncRoot ) ) {
+					return stopRequested;
 				}
-				return result;
 			}
 			set
 			{
-				using ( TimedLock lockHandle = TimedLock.Lock( syncRoot ) ) {
+				using ( TimedLock.Lock( syncRoot ) ) {
 					stopRequested = value;
 				}
 			}
