@@ -148,7 +148,7 @@ namespace Monitoring
 						// Рестарт сервиса. 
 						if ( restartEnabled ) {
 							DateTime now = DateTime.Now;
-							if ( !( now.Date == lastRestartDate.Date ) && now.Hour == restartHour ) {
+							if ( now.Date != lastRestartDate.Date && now.Hour == restartHour ) {
 								Logger.LogDebug( NativeLoader.DecryptStringById(1328) );
 								var serviceController = new ServiceController( targetServiceName );
 
